@@ -162,6 +162,7 @@ namespace GalriFen
                             portpara = portpara.Replace(',', '.');
                             clientIP = PortParseIP(portpara);
                             clientPort = PortParsePort(portpara);
+                            passive = false;
                             WriteControl("200 Port command okay. " + clientIP.ToString() + ":" + clientPort.ToString());
                         }
                         break;
@@ -624,6 +625,10 @@ namespace GalriFen
                 logOutput.WriteLine("UploadFile failed on file \"" + file);
                 return false;
             }
+            finally
+            {
+                dataSocket.Close();
+            }
         }
 
         private bool RetrieveFile(string file, FtpType fileType)
@@ -699,6 +704,10 @@ namespace GalriFen
             {
                 return false;
             }
+            finally
+            {
+                dataSocket.Close();
+            }
         }
 
         private bool AllowAccessToDirectory(string directory)
@@ -745,13 +754,11 @@ namespace GalriFen
 
             try
             {
-                DirectoryInfo di = new DirectoryInfo(absoluteDirectory.Replace('/', Path.DirectorySeparatorChar));
-                if (di.Exists)
-                {
-                    currentDirectory = absoluteDirectory;
-                    return true;
-                }
-                return false;
+                NVXIMFS.IMFS imfs = new NVXIMFS.IMFS();
+                imfs.ListFolder(clientAuthenticationToken.SessionToken, absoluteDirectory, 1, 1, "Name", true);
+
+                currentDirectory = absoluteDirectory;
+                return true;
             }
             catch (Exception e)
             {
@@ -865,14 +872,14 @@ namespace GalriFen
                     
                     foreach (NVXIMFS.FSFolderAttributes fsFolderAttr in folderList.Folder)
                     {
-                        date = fsFolderAttr.CreatedDate.ToString("MMM dd hh:mm");
+                        date = fsFolderAttr.CreatedDate.ToString("MMM dd HH:mm");
                         fileName = fsFolderAttr.Name;
                         dataSocket.Send(Encoding.Default.GetBytes("drwxrwxrwx 2 nobody nobody 0 " + date + " " + fileName + "\r\n"));
                         receivedFolderCount++;
                     }
                     foreach (NVXIMFS.FSFileAttributes fsFileAttr in folderList.File)
                     {
-                        date = fsFileAttr.CreatedDate.ToString("MMM dd hh:mm");
+                        date = fsFileAttr.CreatedDate.ToString("MMM dd HH:mm");
                         fileLength = fsFileAttr.SizeBytes.ToString();
                         fileName = fsFileAttr.Name;
                         dataSocket.Send(Encoding.Default.GetBytes("-rwxrwxrwx 1 nobody nobody " + fileLength + " " + date + " " + fileName + "\r\n"));

@@ -155,6 +155,7 @@ namespace FTPProxy.Tests
             Assert.StartsWith("150 ", Send(command));
             if (active != null)
             {
+                Assert.True(active.Server.Poll(10000000, SelectMode.SelectRead), "the server did not connect");
                 data = active.AcceptSocket();
                 active.Stop();
             }
