@@ -23,6 +23,7 @@ namespace FTPProxy.Tests
     // on a free port and with a storage folder of its own.
     public sealed class ProxyServer : IDisposable
     {
+        private readonly string folder;
         private readonly Process process;
         private readonly StringBuilder log = new StringBuilder();
 
@@ -35,7 +36,7 @@ namespace FTPProxy.Tests
 
         internal ProxyServer(Dictionary<string, string> settings)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "ftpproxy-" + Guid.NewGuid().ToString("N"));
+            folder = Path.Combine(Path.GetTempPath(), "ftpproxy-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string program = typeof(GalriFen.FTPServerControl).Assembly.Location;
             File.Copy(program, Path.Combine(folder, "FTPProxy.exe"));
@@ -102,6 +103,7 @@ namespace FTPProxy.Tests
         {
             process.Kill();
             process.WaitForExit();
+            Directory.Delete(folder, true);
         }
     }
 
