@@ -34,19 +34,12 @@ namespace NVXIMFS
         // The account of a session token, or null when there is none.
         internal static string SessionUser(string sessionToken)
         {
-            lock (sessions)
-            {
-                string username;
-                return sessionToken != null && sessions.TryGetValue(sessionToken, out username) ? username : null;
-            }
+            return Owner(sessions, sessionToken);
         }
 
         internal static string UserOf(string sessionToken)
         {
-            string username = SessionUser(sessionToken);
-            if (username == null)
-                throw Fault("Unknown session token");
-            return username;
+            return Owner(sessions, sessionToken) ?? throw Fault("Unknown session token");
         }
 
         internal static string NewUploadToken(string username)
@@ -56,12 +49,7 @@ namespace NVXIMFS
 
         internal static string UploaderOf(string uploadToken)
         {
-            lock (uploads)
-            {
-                if (!uploads.ContainsKey(uploadToken))
-                    throw Fault("Unknown upload token");
-                return uploads[uploadToken];
-            }
+            return Owner(uploads, uploadToken) ?? throw Fault("Unknown upload token");
         }
 
         // Paths are taken from the account's root, with or without a leading '/'.
@@ -74,6 +62,15 @@ namespace NVXIMFS
         internal static SoapException Fault(string message)
         {
             return new SoapException(message, SoapException.ClientFaultCode);
+        }
+
+        private static string Owner(Dictionary<string, string> tokens, string token)
+        {
+            lock (tokens)
+            {
+                string username;
+                return token != null && tokens.TryGetValue(token, out username) ? username : null;
+            }
         }
 
         private static string NewToken(Dictionary<string, string> tokens, string username)
