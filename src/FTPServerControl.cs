@@ -124,7 +124,7 @@ namespace GalriFen
             // Read ftp commands
             //--
             buf = ReadControl();
-            while (buf.ToUpper().IndexOf("QUIT") < 0 && buf.Length != 0)
+            while (buf.ToUpper().IndexOf("QUIT") != 0 && buf.Length != 0)
             {
                 // parse ftp command
                 string indexCode;
@@ -160,6 +160,11 @@ namespace GalriFen
                             //--
                             string portpara = buf.Substring(buf.IndexOf(" ") + 1, buf.Length - buf.IndexOf(" ") - 1);
                             portpara = portpara.Replace(',', '.');
+                            if (PortParseIP(portpara) != ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString())
+                            {
+                                WriteControl("504 Data connections go to the client's own address only.");
+                                break;
+                            }
                             clientIP = PortParseIP(portpara);
                             clientPort = PortParsePort(portpara);
                             passive = false;
@@ -204,16 +209,19 @@ namespace GalriFen
                         // if that port is already in use a new one is tried.
                         //-------------------------
                         bool ok = false;
+                        int port = 0;
+                        if (passiveSocket != null)
+                            passiveSocket.Stop();
                         while (!ok)
                         {
                             try
                             {
-                                Interlocked.Increment(ref passivePort);
+                                port = Interlocked.Increment(ref passivePort);
                                 string bindIPAddress = System.Configuration.ConfigurationManager.AppSettings["BindAddress"];
                                 if (String.IsNullOrEmpty(bindIPAddress))
-                                    passiveSocket = new TcpListener(IPAddress.Parse("0.0.0.0"), passivePort);
+                                    passiveSocket = new TcpListener(IPAddress.Parse("0.0.0.0"), port);
                                 else
-                                    passiveSocket = new TcpListener(IPAddress.Parse(bindIPAddress), passivePort);
+                                    passiveSocket = new TcpListener(IPAddress.Parse(bindIPAddress), port);
 
                                 passive = true;
                                 passiveSocket.Start();
@@ -221,13 +229,13 @@ namespace GalriFen
                             }
                             catch (Exception e)
                             {
-                                logOutput.WriteLine("Could not attach passive socket to port \"" + passivePort);
+                                logOutput.WriteLine("Could not attach passive socket to port \"" + port);
                                 ok = false;
                                 Interlocked.Increment(ref passivePort);
                             }
                         }
                         WriteControl("227 Entering Passive Mode (" +
-                            GetPasvConnectionString(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0].ToString(), passivePort) + ")");
+                            GetPasvConnectionString(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0].ToString(), port) + ")");
                         break;
                     case "CWD":
                         // change current working directory
@@ -371,7 +379,7 @@ namespace GalriFen
 
             if (srcFile.IndexOf("/") >= 0 || srcFile.IndexOf("..") >= 0)
             {
-                if (!AllowAccessToDirectory(srcFile.Substring(0, srcFile.LastIndexOf("/"))))
+                if (!AllowAccessToDirectory(srcFile.LastIndexOf("/") >= 0 ? srcFile.Substring(0, srcFile.LastIndexOf("/")) : srcFile))
                 {
                     return false;
                 }
@@ -427,8 +435,8 @@ namespace GalriFen
                     if (client.Connected)
                     {
                         WriteControl("221 Goodbye!");
-                        client.Close();
                     }
+                    client.Close();
                 }
             }
 
@@ -437,8 +445,7 @@ namespace GalriFen
             {
                 if (!writeGoodbye)
                 {
-                    if(client.Connected)
-                        client.Close();
+                    client.Close();
                 }
             }
 
@@ -541,7 +548,7 @@ namespace GalriFen
 
             if (file.IndexOf("/") >= 0 || file.IndexOf("..") >= 0)
             {
-                if (!AllowAccessToDirectory(file.Substring(0, file.LastIndexOf("/"))))
+                if (!AllowAccessToDirectory(file.LastIndexOf("/") >= 0 ? file.Substring(0, file.LastIndexOf("/")) : file))
                 {
                     return false;
                 }
@@ -634,6 +641,7 @@ namespace GalriFen
         private bool RetrieveFile(string file, FtpType fileType)
         {
             Socket dataSocket = GetClientConnection();
+            Stream strmRead = null;
 
             //
             // open file and send
@@ -669,7 +677,7 @@ namespace GalriFen
                 uri.Host = downloadHosts[0];
                 string downloadUrl = uri.ToString();
 
-                Stream strmRead = downloadClient.OpenRead(downloadUrl
+                strmRead = downloadClient.OpenRead(downloadUrl
                     + clientAuthenticationToken.SessionToken 
                     + '/' + clientAuthenticationToken.AppName
                     + @"/" + clientAuthenticationToken.Username 
@@ -687,12 +695,12 @@ namespace GalriFen
                 }
                 else
                 {
-                    BinaryReader reader = new BinaryReader(strmRead);
+                    BinaryReader reader = new BinaryReader(strmRead, Encoding.GetEncoding(28591));
                     char[] buf = new char[1024*32];
                     int intBytes;
                     while ((intBytes = reader.Read(buf, 0, 1024*16)) > 0)
                     {
-                        dataSocket.Send(System.Text.Encoding.ASCII.GetBytes(buf), intBytes, SocketFlags.None);
+                        dataSocket.Send(Encoding.GetEncoding(28591).GetBytes(buf), intBytes, SocketFlags.None);
                     }
                 }
 
@@ -707,6 +715,8 @@ namespace GalriFen
             finally
             {
                 dataSocket.Close();
+                if (strmRead != null)
+                    strmRead.Close();
             }
         }
 
@@ -897,6 +907,7 @@ namespace GalriFen
             finally
             {
                 dataSocket.Shutdown(SocketShutdown.Both);
+                dataSocket.Close();
             }
         }
 
@@ -1025,8 +1036,10 @@ namespace GalriFen
                         while (message.IndexOf('\n') < 0 && message[0] != 0)
                         {
                             aryBuf = new byte[64];
-                            client.GetStream().Read(aryBuf, 0, aryBuf.Length);
-                            message += Encoding.ASCII.GetString(aryBuf);
+                            int count = client.GetStream().Read(aryBuf, 0, aryBuf.Length);
+                            if (count == 0)
+                                return "";
+                            message = message.TrimEnd('\0') + Encoding.ASCII.GetString(aryBuf, 0, count);
                         }
 
                         if (message.Length == 64 && message[0] == 0 )

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace FTPProxy.Tests
@@ -74,8 +76,11 @@ namespace FTPProxy.Tests
             using (FtpClient client = server.LogIn("demo"))
             {
                 client.Send("CWD list");
+                string[] numbers = client.Send("PASV").Split('(', ')')[1].Split(',');
                 Assert.Equal("226 Listing completed.", client.Transfer("LIST", true, out received));
                 Assert.Equal(listing, Encoding.ASCII.GetString(received));
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", int.Parse(numbers[4]) * 256 + int.Parse(numbers[5])));
+                Assert.StartsWith("504 ", client.Send("PORT 127,0,0,2,200,10"));
                 Assert.Equal("226 Name list completed.", client.Transfer("NLST", false, out received));
                 Assert.Equal(listing, Encoding.ASCII.GetString(received));
             }
@@ -86,16 +91,23 @@ namespace FTPProxy.Tests
         {
             byte[] binary = RandomBytes(100000);
             File.WriteAllBytes(server.PathOf("demo", "download/data.bin"), binary);
-            File.WriteAllText(server.PathOf("demo", "download/notes.txt"), "line one\r\nline two\r\n");
+            byte[] text = Encoding.UTF8.GetBytes("line one\r\nzweite Zeile: grüße\r\n");
+            File.WriteAllBytes(server.PathOf("demo", "download/notes.txt"), text);
             using (FtpClient client = server.LogIn("demo"))
             {
                 client.Send("CWD download");
+                // The default type is ASCII. Three small downloads in a row: each gives its connection to the service back.
+                for (int download = 0; download < 3; download++)
+                {
+                    Assert.Equal("226 Transfer completed.", client.Transfer("RETR notes.txt", true, out received));
+                    Assert.Equal(text, received);
+                }
                 client.Send("TYPE I");
                 Assert.Equal("226 Transfer completed.", client.Transfer("RETR data.bin", true, out received));
                 Assert.Equal(binary, received);
                 client.Send("TYPE A");
                 Assert.Equal("226 Transfer completed.", client.Transfer("RETR notes.txt", true, out received));
-                Assert.Equal("line one\r\nline two\r\n", Encoding.ASCII.GetString(received));
+                Assert.Equal(text, received);
                 Assert.Equal("550 No such file or directory", client.Transfer("RETR missing.bin", true, out received));
                 Assert.Empty(received);
             }
@@ -118,16 +130,18 @@ namespace FTPProxy.Tests
         [Fact]
         public void Delete()
         {
-            string deleted = server.PathOf("demo", "delete/a.txt");
+            string deleted = server.PathOf("demo", "delete/quit.txt");
             File.WriteAllText(deleted, "a");
             File.WriteAllText(server.PathOf("demo", "delete/b.txt"), "b");
             using (FtpClient client = server.LogIn("demo"))
             {
                 client.Send("CWD delete");
-                Assert.Equal("250 Deleted.", client.Send("DELE a.txt"));
+                Assert.Equal("250 Deleted.", client.Send("DELE quit.txt"));
                 Assert.False(File.Exists(deleted));
                 Assert.True(File.Exists(server.PathOf("demo", "delete/b.txt")));
-                Assert.Equal("550 No such file or directory", client.Send("DELE a.txt"));
+                Assert.Equal("550 No such file or directory", client.Send("DELE quit.txt"));
+                Assert.Equal("550 No such file or directory", client.Send("DELE b..txt"));
+                Assert.Equal("200 NOOP okay.", client.Send("NOOP"));
             }
         }
 
@@ -160,6 +174,8 @@ namespace FTPProxy.Tests
                 Assert.Equal("350 Requested file action pending further information.", client.Send("RNFR /move/b.txt"));
                 Assert.Equal("250 File Moved.", client.Send("RNTO /move/into/b.txt"));
                 Assert.Equal("503 Bad sequence of commands.", client.Send("RNTO d.txt"));
+                client.Send("RNFR c..txt");
+                Assert.Equal("550 File Move Failed", client.Send("RNTO d.txt"));
             }
             Assert.Equal(new[] { "c.txt" }, Array.ConvertAll(Directory.GetFiles(server.PathOf("demo", "move/")), Path.GetFileName));
             Assert.Equal("b", File.ReadAllText(server.PathOf("demo", "move/into/b.txt")));
@@ -174,9 +190,17 @@ namespace FTPProxy.Tests
                 Assert.Equal("200 Type set to ASCII", client.Send("TYPE A"));
                 Assert.StartsWith("215 ", client.Send("SYST"));
                 Assert.Equal("200 NOOP okay.", client.Send("NOOP"));
+                client.Write("NO", false);
+                Thread.Sleep(300);
+                Assert.Equal("200 NOOP okay.", client.Send("OP"));
                 Assert.Equal("502 FEAT not implemented.", client.Send("FEAT"));
                 Assert.Equal("221 Goodbye!", client.Send("QUIT"));
                 Assert.Null(client.Reply());
+            }
+            using (FtpClient client = server.LogIn("demo"))
+            {
+                client.Write("NOO", true);
+                Assert.Equal("221 Goodbye!", client.Reply());
             }
         }
 

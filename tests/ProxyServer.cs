@@ -130,9 +130,19 @@ namespace FTPProxy.Tests
 
         public string Send(string command)
         {
-            byte[] bytes = Encoding.ASCII.GetBytes(command + "\r\n");
-            control.GetStream().Write(bytes, 0, bytes.Length);
+            Write(command + "\r\n", false);
             return Reply();
+        }
+
+        // Sends text as it is, then closes the sending side when asked.
+        public void Write(string text, bool close)
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            control.GetStream().Write(bytes, 0, bytes.Length);
+            if (close)
+            {
+                control.Client.Shutdown(SocketShutdown.Send);
+            }
         }
 
         // Runs a command over a data connection, passive or by PORT, sending upload when given;
