@@ -160,12 +160,13 @@ namespace GalriFen
                             //--
                             string portpara = buf.Substring(buf.IndexOf(" ") + 1, buf.Length - buf.IndexOf(" ") - 1);
                             portpara = portpara.Replace(',', '.');
-                            if (PortParseIP(portpara) != ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString())
+                            string portIP = PortParseIP(portpara);
+                            if (portIP != ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString())
                             {
                                 WriteControl("504 Data connections go to the client's own address only.");
                                 break;
                             }
-                            clientIP = PortParseIP(portpara);
+                            clientIP = portIP;
                             clientPort = PortParsePort(portpara);
                             passive = false;
                             WriteControl("200 Port command okay. " + clientIP.ToString() + ":" + clientPort.ToString());
@@ -695,12 +696,14 @@ namespace GalriFen
                 }
                 else
                 {
-                    BinaryReader reader = new BinaryReader(strmRead, Encoding.GetEncoding(28591));
+                    // Latin-1 maps each byte to one char and back, so the file's bytes go out as they are.
+                    Encoding latin1 = Encoding.GetEncoding(28591);
+                    BinaryReader reader = new BinaryReader(strmRead, latin1);
                     char[] buf = new char[1024*32];
                     int intBytes;
                     while ((intBytes = reader.Read(buf, 0, 1024*16)) > 0)
                     {
-                        dataSocket.Send(Encoding.GetEncoding(28591).GetBytes(buf), intBytes, SocketFlags.None);
+                        dataSocket.Send(latin1.GetBytes(buf), intBytes, SocketFlags.None);
                     }
                 }
 
