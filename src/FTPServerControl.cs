@@ -140,7 +140,7 @@ namespace GalriFen
                     parameter = null;
                 }
 
-                switch (indexCode.ToUpper())
+                switch (indexCode)
                 {
                     case "PORT":
                         // get client ip address(es) & port
@@ -169,7 +169,7 @@ namespace GalriFen
                             clientIP = portIP;
                             clientPort = PortParsePort(portpara);
                             passive = false;
-                            WriteControl("200 Port command okay. " + clientIP.ToString() + ":" + clientPort.ToString());
+                            WriteControl("200 Port command okay. " + clientIP + ":" + clientPort.ToString());
                         }
                         break;
                     case "TYPE":
@@ -621,8 +621,7 @@ namespace GalriFen
                     System.Array.Copy(recvByte, tmpRecvByte, bytesRead);
                     wtransfer.AppendFile(node.UploadToken, file, tmpRecvByte, false);
                 }
-                byte[] tmpRecvByte2 = new byte[0];
-                wtransfer.AppendFile(node.UploadToken, file, tmpRecvByte2, true);
+                wtransfer.AppendFile(node.UploadToken, file, new byte[0], true);
 
                 dataSocket.Shutdown(SocketShutdown.Both);
                 dataSocket.Close();
@@ -673,7 +672,6 @@ namespace GalriFen
                 NVXIMFS.IMFS imfs = new NVXIMFS.IMFS();
                 string[] downloadHosts = imfs.GetDownloadNodes(clientAuthenticationToken.SessionToken, new string[] { fullpath });
                 
-                VELDARIOTransfer.Transfer transfer = new VELDARIOTransfer.Transfer();
                 UriBuilder uri = new UriBuilder("http://node1.storage.example/");
                 uri.Host = downloadHosts[0];
                 string downloadUrl = uri.ToString();
@@ -729,12 +727,10 @@ namespace GalriFen
             if (directory.IndexOf("..") >= 0)
                 return false;
 
-                string allowedDirectory = directory;
-
             if (clientAuthenticationToken.RestrictHomeDirectory)
             {
                 // The first N characters must be equal to "HomeDirectory"
-                if (!IsInsideHomeDirectory(allowedDirectory))
+                if (!IsInsideHomeDirectory(directory))
                     return false;
             }
             return true;
@@ -818,9 +814,7 @@ namespace GalriFen
             }
             else
             {
-                newDirectory = currentDirectory;
-
-                newDirectory = newDirectory + "/" + directory;
+                newDirectory = currentDirectory + "/" + directory;
             }
 
             //--
@@ -1029,7 +1023,7 @@ namespace GalriFen
             Byte[] aryBuf = new byte[64];
             try
             {
-                if (client.GetStream().CanRead == true)
+                if (client.GetStream().CanRead)
                 {
                     //continue to return any partitials of messages
                     if (client.GetStream().Read(aryBuf, 0, aryBuf.Length) >= 0)
@@ -1101,9 +1095,9 @@ namespace GalriFen
                     logOutput.Flush();
                 }
 
-                s = s = s + "\r\n";
+                s = s + "\r\n";
 
-                if (client.GetStream().CanWrite == true)
+                if (client.GetStream().CanWrite)
                 {
                     client.GetStream().Write(Encoding.ASCII.GetBytes(s), 0, s.Length);
                 }
