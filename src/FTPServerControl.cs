@@ -220,7 +220,7 @@ namespace GalriFen
                                 port = Interlocked.Increment(ref passivePort);
                                 string bindIPAddress = System.Configuration.ConfigurationManager.AppSettings["BindAddress"];
                                 if (String.IsNullOrEmpty(bindIPAddress))
-                                    passiveSocket = new TcpListener(IPAddress.Parse("0.0.0.0"), port);
+                                    passiveSocket = new TcpListener(IPAddress.Any, port);
                                 else
                                     passiveSocket = new TcpListener(IPAddress.Parse(bindIPAddress), port);
 
@@ -695,7 +695,7 @@ namespace GalriFen
                 else
                 {
                     // Latin-1 maps each byte to one char and back, so the file's bytes go out as they are.
-                    Encoding latin1 = Encoding.GetEncoding(28591);
+                    Encoding latin1 = Encoding.GetEncoding("iso-8859-1");
                     BinaryReader reader = new BinaryReader(strmRead, latin1);
                     char[] buf = new char[1024*32];
                     int intBytes;
