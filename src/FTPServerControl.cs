@@ -28,10 +28,10 @@ namespace GalriFen
         private Authentication clientAuthenticationToken;
         private LogOutput logOutput;
 
-        public FTPServerControl(TcpClient client, LogOutput loggingAssembly)
+        public FTPServerControl(TcpClient client, LogOutput logOutput)
         {
             this.client = client;
-            this.logOutput = loggingAssembly;
+            this.logOutput = logOutput;
         }
 
         public bool UserLoginAndAuthentication()
@@ -127,20 +127,20 @@ namespace GalriFen
             while (buf.ToUpper().IndexOf("QUIT") != 0 && buf.Length != 0)
             {
                 // parse ftp command
-                string indexCode;
+                string command;
                 string parameter;
                 if (buf.IndexOf(" ") > 0)
                 {
-                    indexCode = buf.Substring(0, buf.IndexOf(" ")).ToUpper();
+                    command = buf.Substring(0, buf.IndexOf(" ")).ToUpper();
                     parameter = buf.Substring(buf.IndexOf(" ") + 1);
                 }
                 else
                 {
-                    indexCode = buf.ToUpper();
+                    command = buf.ToUpper();
                     parameter = null;
                 }
 
-                switch (indexCode)
+                switch (command)
                 {
                     case "PORT":
                         // get client ip address(es) & port
@@ -358,8 +358,8 @@ namespace GalriFen
                         WriteControl("200 NOOP okay.");
                         break;
                     default:
-                        // index code hasn't been implemented
-                        WriteControl("502 " + indexCode + " not implemented.");
+                        // command hasn't been implemented
+                        WriteControl("502 " + command + " not implemented.");
                         break;
                 }
                 
@@ -947,10 +947,10 @@ namespace GalriFen
                 number = "0" + number;
             }
 
-            string stringone = number.Substring(number.Length - 8);
-            string stringtwo = number.Substring(0, number.Length - 8);
-            buf = buf + Convert.ToInt32(stringtwo, 2).ToString() + ",";
-            buf = buf + Convert.ToInt32(stringone, 2).ToString();
+            string lowBits = number.Substring(number.Length - 8);
+            string highBits = number.Substring(0, number.Length - 8);
+            buf = buf + Convert.ToInt32(highBits, 2).ToString() + ",";
+            buf = buf + Convert.ToInt32(lowBits, 2).ToString();
             
             return buf;
         }
